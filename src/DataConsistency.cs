@@ -1,6 +1,7 @@
 using MySql.Data.MySqlClient;
 using System;
 using System.Linq;
+using System.Transactions;
 
 namespace WebService_FocoMobile
 {
@@ -27,8 +28,12 @@ namespace WebService_FocoMobile
                 // Single quotes are removed from the message before it is stored, even though it
                 // is bound as a parameter.
                 insertLOG.Parameters.AddWithValue("@descricao", descricao.Replace("'",""));
-                con.Open();
-                insertLOG.ExecuteNonQuery();
+                // The row is written outside the caller's transaction, so it stays when that rolls back.
+                using (new TransactionScope(TransactionScopeOption.Suppress))
+                {
+                    con.Open();
+                    insertLOG.ExecuteNonQuery();
+                }
                 con.Close();
                 return true;
             }
@@ -288,7 +293,7 @@ namespace WebService_FocoMobile
 
         /// <summary>
         /// Inserts one order item linked to idpedido, the id string returned by insertPedidos.
-        /// Errors are logged and reported as false, so a failed item does not stop the order.
+        /// Errors are logged and reported as false, and the caller then stores none of its upload.
         /// </summary>
         public static bool insertItensPedidos(string text, string stringConexao, string idpedido)
         {
@@ -893,20 +898,24 @@ namespace WebService_FocoMobile
                 // so an order created exactly at the boundary between the two can be removed while
                 // its items stay.
                 string strDeletePedidosAntigos = "DELETE FROM PEDIDOS WHERE DATACRIACAO < DATE_ADD(NOW(), INTERVAL -30 DAY)";
-                con = new MySqlConnection(stringConexao);
-                MySqlCommand queryVendasAntigas = new MySqlCommand(strDeleteItemPedidosAntigos, con);
-                con.Open();
-                queryVendasAntigas.ExecuteNonQuery();
-                con.Close();
+                using (var scope = new TransactionScope())
+                {
+                    con = new MySqlConnection(stringConexao);
+                    MySqlCommand queryVendasAntigas = new MySqlCommand(strDeleteItemPedidosAntigos, con);
+                    con.Open();
+                    queryVendasAntigas.ExecuteNonQuery();
+                    con.Close();
 
-                // A new connection is opened for the second delete. The two statements are not in
-                // one transaction, so if this one fails the items are already gone and the orders
-                // remain.
-                con = new MySqlConnection(stringConexao);
-                MySqlCommand queryVendas = new MySqlCommand(strDeletePedidosAntigos, con);
-                con.Open();
-                queryVendas.ExecuteNonQuery();
-                con.Close();
+                    // A new connection is opened for the second delete. Both statements run in one
+                    // transaction, so if this one fails the items are kept with their orders.
+                    con = new MySqlConnection(stringConexao);
+                    MySqlCommand queryVendas = new MySqlCommand(strDeletePedidosAntigos, con);
+                    con.Open();
+                    queryVendas.ExecuteNonQuery();
+                    con.Close();
+
+                    scope.Complete();
+                }
 
                 return true;
             }

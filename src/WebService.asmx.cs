@@ -208,13 +208,13 @@ namespace WebService_FocoMobile
             {
                 DataConsistency.insertLog("Visitas-Log: " + text, stringConexao);
 
-                List<String> listTextSplit = new List<string>(text.Split(separador, StringSplitOptions.None));
+                List<String> listTextSplit = new List<string>(text.Split(separador, StringSplitOptions.RemoveEmptyEntries));
                 for (int i = 0; i < listTextSplit.Count; i++)
                 {
                     List<String> textSplit = new List<string>(listTextSplit[i].Split('\t'));
                     textConcat = "";
 
-                    while (textSplit.Count < 5)
+                    while (textSplit.Count < 5 && i + 1 < listTextSplit.Count)
                     {
                         String[] textConcatSplit = listTextSplit[i + 1].Split('\t');
 
@@ -239,6 +239,11 @@ namespace WebService_FocoMobile
                     }
 
                     result = DataConsistency.insertVisits(textConcat, stringConexao);
+
+                    if (!result)
+                    {
+                        break;
+                    }
                 }
                 return result;
             }
@@ -264,6 +269,11 @@ namespace WebService_FocoMobile
                 foreach (String textConcat in stringSeparada)
                 {
                     result = DataConsistency.insertJustificativas(textConcat, stringConexao);
+
+                    if (!result)
+                    {
+                        break;
+                    }
                 }
                 return result;
             }
@@ -296,7 +306,7 @@ namespace WebService_FocoMobile
                             String[] pedidosECard = textConcat.Split(partition, StringSplitOptions.None);
                             String CodNPed = DataConsistency.insertPedidos(pedidosECard[0], textConcat, stringConexao);
                             result = !string.IsNullOrEmpty(CodNPed);
-                            for (int i = 1; i < pedidosECard.Length; i++)
+                            for (int i = 1; result && i < pedidosECard.Length; i++)
                             {
                                 result = DataConsistency.insertItensPedidos(pedidosECard[i], stringConexao, CodNPed);
                                 if (!result)
@@ -309,8 +319,17 @@ namespace WebService_FocoMobile
                         {
                             result = true;
                         }
+
+                        if (!result)
+                        {
+                            break;
+                        }
                     }
-                    scope.Complete();
+
+                    if (result)
+                    {
+                        scope.Complete();
+                    }
                 }
                 return result;
             }
@@ -464,18 +483,26 @@ namespace WebService_FocoMobile
 
                 Boolean result = false;
 
-                if (stringSeparada.Length > 0)
+                using (var scope = new TransactionScope())
                 {
-                    DataConsistency.deleteTable(stringConexao, nomeTabela);
-                }
-
-                foreach (String textConcat in stringSeparada)
-                {
-                    result = metodoSetValue(textConcat, stringConexao);
-
-                    if (!result)
+                    if (stringSeparada.Length > 0)
                     {
-                        break;
+                        DataConsistency.deleteTable(stringConexao, nomeTabela);
+                    }
+
+                    foreach (String textConcat in stringSeparada)
+                    {
+                        result = metodoSetValue(textConcat, stringConexao);
+
+                        if (!result)
+                        {
+                            break;
+                        }
+                    }
+
+                    if (result)
+                    {
+                        scope.Complete();
                     }
                 }
 
@@ -573,28 +600,28 @@ namespace WebService_FocoMobile
                         if (reader.GetValue(0).ToString() != string.Empty)
                         {
                             textReturn += reader.GetDateTime(0).ToString() + "\t" +
-                               reader.GetString(1) + "\t" +
-                               reader.GetString(2) + "\t" +
-                               reader.GetString(3) + "\t" +
-                               reader.GetString(4) + "\t" +
-                               reader.GetString(5) + "\t" +
-                               reader.GetString(6) + "\t" +
-                               reader.GetString(7) + "\t" +
-                               reader.GetString(8) + "\t" +
-                               reader.GetString(9) + separador[0];
+                               reader.GetValue(1).ToString() + "\t" +
+                               reader.GetValue(2).ToString() + "\t" +
+                               reader.GetValue(3).ToString() + "\t" +
+                               reader.GetValue(4).ToString() + "\t" +
+                               reader.GetValue(5).ToString() + "\t" +
+                               reader.GetValue(6).ToString() + "\t" +
+                               reader.GetValue(7).ToString() + "\t" +
+                               reader.GetValue(8).ToString() + "\t" +
+                               reader.GetValue(9).ToString() + separador[0];
                         }
                         else
                         {
                             textReturn += "\t" +
-                               reader.GetString(1) + "\t" +
-                               reader.GetString(2) + "\t" +
-                               reader.GetString(3) + "\t" +
-                               reader.GetString(4) + "\t" +
-                               reader.GetString(5) + "\t" +
-                               reader.GetString(6) + "\t" +
-                               reader.GetString(7) + "\t" +
-                               reader.GetString(8) + "\t" +
-                               reader.GetString(9) + separador[0];
+                               reader.GetValue(1).ToString() + "\t" +
+                               reader.GetValue(2).ToString() + "\t" +
+                               reader.GetValue(3).ToString() + "\t" +
+                               reader.GetValue(4).ToString() + "\t" +
+                               reader.GetValue(5).ToString() + "\t" +
+                               reader.GetValue(6).ToString() + "\t" +
+                               reader.GetValue(7).ToString() + "\t" +
+                               reader.GetValue(8).ToString() + "\t" +
+                               reader.GetValue(9).ToString() + separador[0];
                         }
                     }
                 }
@@ -661,28 +688,28 @@ namespace WebService_FocoMobile
                         if (reader.GetValue(0).ToString() != string.Empty)
                         {
                             textReturn += reader.GetDateTime(0).ToString() + "\t" +
-                               reader.GetString(1) + "\t" +
-                               reader.GetString(2) + "\t" +
-                               reader.GetString(3) + "\t" +
-                               reader.GetString(4) + "\t" +
-                               reader.GetString(5) + "\t" +
-                               reader.GetString(6) + "\t" +
-                               reader.GetString(7) + "\t" +
-                               reader.GetString(8) + "\t" +
-                               reader.GetString(9) + separador[0];
+                               reader.GetValue(1).ToString() + "\t" +
+                               reader.GetValue(2).ToString() + "\t" +
+                               reader.GetValue(3).ToString() + "\t" +
+                               reader.GetValue(4).ToString() + "\t" +
+                               reader.GetValue(5).ToString() + "\t" +
+                               reader.GetValue(6).ToString() + "\t" +
+                               reader.GetValue(7).ToString() + "\t" +
+                               reader.GetValue(8).ToString() + "\t" +
+                               reader.GetValue(9).ToString() + separador[0];
                         }
                         else
                         {
                             textReturn += "\t" +
-                               reader.GetString(1) + "\t" +
-                               reader.GetString(2) + "\t" +
-                               reader.GetString(3) + "\t" +
-                               reader.GetString(4) + "\t" +
-                               reader.GetString(5) + "\t" +
-                               reader.GetString(6) + "\t" +
-                               reader.GetString(7) + "\t" +
-                               reader.GetString(8) + "\t" +
-                               reader.GetString(9) + separador[0];
+                               reader.GetValue(1).ToString() + "\t" +
+                               reader.GetValue(2).ToString() + "\t" +
+                               reader.GetValue(3).ToString() + "\t" +
+                               reader.GetValue(4).ToString() + "\t" +
+                               reader.GetValue(5).ToString() + "\t" +
+                               reader.GetValue(6).ToString() + "\t" +
+                               reader.GetValue(7).ToString() + "\t" +
+                               reader.GetValue(8).ToString() + "\t" +
+                               reader.GetValue(9).ToString() + separador[0];
                         }
                     }
                 }

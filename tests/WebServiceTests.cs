@@ -78,7 +78,7 @@ namespace WebService_FocoMobile.Tests
             Sql("INSERT INTO ZZBAIRROS VALUES (1, 'CENTRO'), (2, 'NORTE')");
             Sql("INSERT INTO ZZBairrosPorDia VALUES (1, 742, '2'), (2, 742, '3'), (1, 999, '2')");
             Sql("INSERT INTO FCFOSOL (CODCFO, NOMEFANTASIA, CONTATO, TELEFONE, CIDADE, BAIRRO, RUA, NUMERO, COMPLEMENTO, CODVEN, ATIVO) VALUES " +
-                "('C1', 'PADARIA', 'ANA', '5555', 'CIDADE A', 'CENTRO', 'RUA 1', '10', 'LOJA', '7', 1), ('C2', 'MERCADO', '', '', 'CIDADE A', 'CENTRO', '', '', '', '7', 1), " +
+                "('C1', 'PADARIA', 'ANA', '5555', 'CIDADE A', 'CENTRO', 'RUA 1', '10', 'LOJA', '7', 1), ('C2', 'MERCADO', NULL, NULL, 'CIDADE A', 'CENTRO', NULL, NULL, NULL, '7', 1), " +
                 "('C3', 'FECHADO', '', '', 'CIDADE A', 'CENTRO', '', '', '', '7', 0), ('C4', 'BAZAR', '', '', 'CIDADE A', 'NORTE', '', '', '', '7', 1), " +
                 "('C5', 'OUTRO', '', '', 'CIDADE A', 'CENTRO', '', '', '', '8', 1), ('C6', 'LONGE', '', '', 'CIDADE X', 'CENTRO', '', '', '', '7', 1)");
             Sql("INSERT INTO ZRelVisitas VALUES ('C1', '2026-12-01 10:00:00'), ('C1', '2026-12-10 09:00:00')");
@@ -99,6 +99,10 @@ namespace WebService_FocoMobile.Tests
             Sql("INSERT INTO CLIENTES VALUES (99, 'Antigo', 1, 7)");
 
             Assert.Equal("true", Set("SetClient", "5\tCliente A\t1\t7||12\tCliente B\t2\t8"));
+            Assert.Equal("7\t5\tCliente A\t1\n8\t12\tCliente B\t2\n", Call("GetClient"));
+
+            // A row that fails keeps the table as it was.
+            Assert.Equal("false", Set("SetClient", "20\tCliente C\t1\t7||21\tCliente D"));
             Assert.Equal("7\t5\tCliente A\t1\n8\t12\tCliente B\t2\n", Call("GetClient"));
         }
 
@@ -168,6 +172,10 @@ namespace WebService_FocoMobile.Tests
         {
             Assert.Equal("true", Set("SetRegisterVisit", "100\t7\t10.50\tComprou\t13/12/2026 10:30:00&&&101\t7\t0\tFechado\t12/12/2026"));
             Assert.Equal("100\t7\t10.50\tComprou\t13/12/2026 10:30:00||101\t7\t0.00\tFechado\t12/12/2026 00:00:00||", Call("GetVisitas"));
+
+            // A payload that ends with the separator is taken, and a visit that fails is reported.
+            Assert.Equal("true", Set("SetRegisterVisit", "102\t7\t0\tx\t12/12/2026&&&"));
+            Assert.Equal("false", Set("SetRegisterVisit", "103\t7\t0\tx\tsem data&&&104\t7\t0\tx\t12/12/2026"));
         }
 
         [Fact]
@@ -175,6 +183,7 @@ namespace WebService_FocoMobile.Tests
         {
             Assert.Equal("true", Set("SetJustificados", "cabecalho&&&100\tJ1\t7\t13/12/2026&&&101\tJ2\t8\t14/12/2026"));
             Assert.Equal(new[] { "7|100|J1|13/12/2026", "8|101|J2|14/12/2026" }, Sql("SELECT CODVEND, CODCFO, CODJUST, DATA FROM ZAgendaJustifica ORDER BY CODCFO"));
+            Assert.Equal("false", Set("SetJustificados", "cabecalho&&&102\tJ3&&&103\tJ4\t9\t15/12/2026"));
         }
 
         [Fact]
@@ -248,11 +257,15 @@ namespace WebService_FocoMobile.Tests
         }
 
         [Fact]
-        public void ABadOrderLineStoresNoneOfTheUpload()
+        public void ABadOrderLineOrItemStoresNoneOfTheUpload()
         {
-            Assert.Equal("false", Set("SetPedidos", Pedido("7", "20/12/2026", "10||75.25||2||5") + "&&&8\t1\t100"));
-            Assert.Empty(Sql("SELECT IDPEDIDO FROM PEDIDOS"));
-            Assert.Empty(Sql("SELECT IDPEDIDO FROM ITENS_PEDIDOS"));
+            foreach (string texto in new[] { Pedido("7", "20/12/2026", "10||75.25||2||5") + "&&&8\t1\t100",
+                Pedido("7", "20/12/2026", "10||75.25") + "&&&" + Pedido("8", "21/12/2026", "12||9.90||1||6") })
+            {
+                Assert.Equal("false", Set("SetPedidos", texto));
+                Assert.Empty(Sql("SELECT IDPEDIDO FROM PEDIDOS"));
+                Assert.Empty(Sql("SELECT IDPEDIDO FROM ITENS_PEDIDOS"));
+            }
         }
 
         [Fact]
