@@ -127,7 +127,7 @@ namespace WebService_FocoMobile
 
         /// <summary>
         /// Takes one tab-separated visit line: client, seller, sale value, note and visit date.
-        /// DATACRIACAO is set by the server and is the column that deleteVistasAntigas purges on.
+        /// DATACRIACAO is set by the server and is the column that deleteVisitasAntigas purges on.
         /// </summary>
         public static bool insertVisits(string text, string stringConexao)
         {
@@ -188,19 +188,17 @@ namespace WebService_FocoMobile
             {
                 string justifId = justif[1];
                 string clientId = justif[0];
-                string reason = justif[2];
-                string loginSalesman = justif[3];
+                string codVend = justif[2];
+                string data = justif[3];
 
                 con = new MySqlConnection(stringConexao);
-                MySqlCommand insertVisits = new MySqlCommand("INSERT INTO ZAgendaJustifica (CODVEND,CODCFO,CODJUST,DATA) VALUES (@codVend, @codCfo, @codJust, @data)", con);
-                // The parameters are bound to fields with different names: reason goes to @codVend
-                // and loginSalesman goes to @data.
-                insertVisits.Parameters.AddWithValue("@codVend", reason);
-                insertVisits.Parameters.AddWithValue("@codCfo", clientId);
-                insertVisits.Parameters.AddWithValue("@codJust", justifId);
-                insertVisits.Parameters.AddWithValue("@data", loginSalesman);
+                MySqlCommand insertJustificativa = new MySqlCommand("INSERT INTO ZAgendaJustifica (CODVEND,CODCFO,CODJUST,DATA) VALUES (@codVend, @codCfo, @codJust, @data)", con);
+                insertJustificativa.Parameters.AddWithValue("@codVend", codVend);
+                insertJustificativa.Parameters.AddWithValue("@codCfo", clientId);
+                insertJustificativa.Parameters.AddWithValue("@codJust", justifId);
+                insertJustificativa.Parameters.AddWithValue("@data", data);
                 con.Open();
-                insertVisits.ExecuteNonQuery();
+                insertJustificativa.ExecuteNonQuery();
                 con.Close();
                 return true;
             }
@@ -228,8 +226,8 @@ namespace WebService_FocoMobile
             string[] pedido = text.Split('\t');
             try
             {
-                string id = pedido[0];
-                string numeroPedido = pedido[1];
+                string idVendedor = pedido[0];
+                string idTipoPedido = pedido[1];
                 string idcliente = pedido[2];
                 string valorTotal = pedido[3];
                 string tipoEntrega = pedido[4];
@@ -237,9 +235,9 @@ namespace WebService_FocoMobile
                 // database clock. The date is formatted as yyyy/MM/dd, for example 2024/03/07.
                 string dataEntrega = (string.IsNullOrEmpty(pedido[5]) ? DateTime.Now : Convert.ToDateTime(pedido[5])).ToString("yyyy/MM/dd");
                 string idCondicaoPagamento = pedido[6];
-                string info1 = pedido[7];
-                string info2 = pedido[8];
-                string info3 = pedido[9];
+                string infoProducao = pedido[7];
+                string infoEntrega = pedido[8];
+                string infoFaturamento = pedido[9];
 
                 con = new MySqlConnection(stringConexao);
                 // Two statements run in one command. ExecuteScalar returns the first column of the
@@ -254,15 +252,15 @@ namespace WebService_FocoMobile
                 // The fields are not mapped in the order they arrive. Field 0 goes to IDVENDEDOR
                 // and field 1 to IDTIPOPEDIDO. Fields 7, 8 and 9 go to INFOPRODUCAO, INFOENTREGA
                 // and INFOFATURAMENTO, in that order.
-                insertPedidos.Parameters.AddWithValue("@idVendedor", id);
+                insertPedidos.Parameters.AddWithValue("@idVendedor", idVendedor);
                 insertPedidos.Parameters.AddWithValue("@idCondPg", idCondicaoPagamento);
-                insertPedidos.Parameters.AddWithValue("@idTipoPedido", numeroPedido);
+                insertPedidos.Parameters.AddWithValue("@idTipoPedido", idTipoPedido);
                 insertPedidos.Parameters.AddWithValue("@valorTotal", valorTotal);
                 insertPedidos.Parameters.AddWithValue("@tipoEntrega", tipoEntrega);
                 insertPedidos.Parameters.AddWithValue("@dataEntrega", dataEntrega);
-                insertPedidos.Parameters.AddWithValue("@infoEntrega", info2);
-                insertPedidos.Parameters.AddWithValue("@infoProducao", info1);
-                insertPedidos.Parameters.AddWithValue("@infoFaturamento", info3);
+                insertPedidos.Parameters.AddWithValue("@infoEntrega", infoEntrega);
+                insertPedidos.Parameters.AddWithValue("@infoProducao", infoProducao);
+                insertPedidos.Parameters.AddWithValue("@infoFaturamento", infoFaturamento);
                 insertPedidos.Parameters.AddWithValue("@textoImportacao", textoImportacao ?? "");
                 con.Open();
                 // The new order id is returned as a string, and callers pass it on to
@@ -864,9 +862,9 @@ namespace WebService_FocoMobile
             try
             {
                 con = new MySqlConnection(stringConexao);
-                MySqlCommand queryVendedores = new MySqlCommand("DELETE FROM "+ nomeTabela, con);
+                MySqlCommand queryTabela = new MySqlCommand("DELETE FROM "+ nomeTabela, con);
                 con.Open();
-                queryVendedores.ExecuteNonQuery();
+                queryTabela.ExecuteNonQuery();
                 con.Close();
                 return true;
             }
@@ -901,17 +899,17 @@ namespace WebService_FocoMobile
                 using (var scope = new TransactionScope())
                 {
                     con = new MySqlConnection(stringConexao);
-                    MySqlCommand queryVendasAntigas = new MySqlCommand(strDeleteItemPedidosAntigos, con);
+                    MySqlCommand queryItensPedidosAntigos = new MySqlCommand(strDeleteItemPedidosAntigos, con);
                     con.Open();
-                    queryVendasAntigas.ExecuteNonQuery();
+                    queryItensPedidosAntigos.ExecuteNonQuery();
                     con.Close();
 
                     // A new connection is opened for the second delete. Both statements run in one
                     // transaction, so if this one fails the items are kept with their orders.
                     con = new MySqlConnection(stringConexao);
-                    MySqlCommand queryVendas = new MySqlCommand(strDeletePedidosAntigos, con);
+                    MySqlCommand queryPedidosAntigos = new MySqlCommand(strDeletePedidosAntigos, con);
                     con.Open();
-                    queryVendas.ExecuteNonQuery();
+                    queryPedidosAntigos.ExecuteNonQuery();
                     con.Close();
 
                     scope.Complete();
@@ -932,18 +930,18 @@ namespace WebService_FocoMobile
             }
         }
 
-        public static bool deleteVistasAntigas(string stringConexao)
+        public static bool deleteVisitasAntigas(string stringConexao)
         {
             MySqlConnection con = null;
             try
             {
                 // Visits are kept for only 3 days, based on DATACRIACAO, the insert time set by
                 // the server. The visit date sent by the device is not used here.
-                string strDeleteVisitasAntigasaqui = "DELETE FROM VISITAS WHERE DATACRIACAO < DATE_ADD(NOW(), INTERVAL -3 DAY)";                         
+                string strDeleteVisitasAntigas = "DELETE FROM VISITAS WHERE DATACRIACAO < DATE_ADD(NOW(), INTERVAL -3 DAY)";                         
                 con = new MySqlConnection(stringConexao);
-                MySqlCommand queryVendasAntigas = new MySqlCommand(strDeleteVisitasAntigasaqui, con);
+                MySqlCommand queryVisitasAntigas = new MySqlCommand(strDeleteVisitasAntigas, con);
                 con.Open();
-                queryVendasAntigas.ExecuteNonQuery();
+                queryVisitasAntigas.ExecuteNonQuery();
                 con.Close();              
 
                 return true;

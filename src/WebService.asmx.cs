@@ -102,13 +102,13 @@ namespace WebService_FocoMobile
 
             List<List<object>> lstReaderPedido = GetSelect(comandText);
 
-            // Itens Pedidios
+            // Itens Pedidos
             List<Json_PedidoItem> lstPedidoItem = new List<Json_PedidoItem>();
             string comandItemPedido = "SELECT IDPEDIDO, IDPRODUTO, IDEDICAO, QUANTIDADE, PRECO FROM ITENS_PEDIDOS ORDER BY IDPEDIDO";
             List<List<object>> lstReaderItemPedido = GetSelect(comandItemPedido);
             foreach (List<object> reader in lstReaderItemPedido)
             {
-                int.TryParse(reader[0]?.ToString(), out int idVendedor);
+                int.TryParse(reader[0]?.ToString(), out int idPedido);
                 int.TryParse(reader[1]?.ToString(), out int idProduto);
                 int.TryParse(reader[2]?.ToString(), out int idEdicao);
                 decimal.TryParse(reader[3]?.ToString()?.Replace(".", ","), out decimal quantidade);
@@ -116,7 +116,7 @@ namespace WebService_FocoMobile
 
                 Json_PedidoItem pedidoItem = new Json_PedidoItem()
                 {
-                    IdPedido = idVendedor,
+                    IdPedido = idPedido,
                     IdProduto = idProduto,
                     IdEdicao = idEdicao,
                     Quantidade = quantidade,
@@ -226,15 +226,15 @@ namespace WebService_FocoMobile
                         listTextSplit.RemoveAt(i + 1);
                     }
 
-                    foreach (String text2 in textSplit)
+                    foreach (String campo in textSplit)
                     {
                         if (textConcat == string.Empty)
                         {
-                            textConcat += text2;
+                            textConcat += campo;
                         }
                         else
                         {
-                            textConcat += ("\t" + text2);
+                            textConcat += ("\t" + campo);
                         }
                     }
 
@@ -303,12 +303,12 @@ namespace WebService_FocoMobile
                     {
                         if (!IsPedidoJaExiste(textConcat))
                         {
-                            String[] pedidosECard = textConcat.Split(partition, StringSplitOptions.None);
-                            String CodNPed = DataConsistency.insertPedidos(pedidosECard[0], textConcat, stringConexao);
+                            String[] pedidoEItens = textConcat.Split(partition, StringSplitOptions.None);
+                            String CodNPed = DataConsistency.insertPedidos(pedidoEItens[0], textConcat, stringConexao);
                             result = !string.IsNullOrEmpty(CodNPed);
-                            for (int i = 1; result && i < pedidosECard.Length; i++)
+                            for (int i = 1; result && i < pedidoEItens.Length; i++)
                             {
-                                result = DataConsistency.insertItensPedidos(pedidosECard[i], stringConexao, CodNPed);
+                                result = DataConsistency.insertItensPedidos(pedidoEItens[i], stringConexao, CodNPed);
                                 if (!result)
                                 {
                                     break;
@@ -359,7 +359,7 @@ namespace WebService_FocoMobile
         {
             try
             {
-                return DataConsistency.deleteVistasAntigas(stringConexao);
+                return DataConsistency.deleteVisitasAntigas(stringConexao);
             }
             catch (Exception ex)
             {
@@ -397,15 +397,14 @@ namespace WebService_FocoMobile
                     {
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            Object row = reader.GetValue(i);
-                            Double valuedouble = 0;
+                            Object valor = reader.GetValue(i);
 
-                            if (row != null)
+                            if (valor != null)
                             {
-                                if (Double.TryParse(row.ToString(), out valuedouble))
-                                    row = row.ToString().Replace(',', '.');
+                                if (Double.TryParse(valor.ToString(), out _))
+                                    valor = valor.ToString().Replace(',', '.');
                             }
-                            sb.Append(row);
+                            sb.Append(valor);
 
                             if (i == reader.FieldCount - 1)
                             {
@@ -445,20 +444,19 @@ namespace WebService_FocoMobile
                 {
                     while (reader.Read())
                     {
-                        List<object> reader1 = new List<object>();
+                        List<object> valores = new List<object>();
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            Object row = reader.GetValue(i);
-                            Double valuedouble = 0;
+                            Object valor = reader.GetValue(i);
 
-                            if (row != null)
+                            if (valor != null)
                             {
-                                if (Double.TryParse(row.ToString(), out valuedouble))
-                                    row = row.ToString().Replace(',', '.');
+                                if (Double.TryParse(valor.ToString(), out _))
+                                    valor = valor.ToString().Replace(',', '.');
                             }
-                            reader1.Add(row);
+                            valores.Add(valor);
                         }
-                        list.Add(reader1);
+                        list.Add(valores);
                     }
                 }
             }
@@ -559,9 +557,9 @@ namespace WebService_FocoMobile
 
             return false;
         }
-        #endregion genericos
+        #endregion [Metodos genericos]
 
-        #region [Metdos especificos]
+        #region [Metodos especificos]
         [WebMethod]
         public String GetAgenda(String codVend, String diaSemana)
         {
