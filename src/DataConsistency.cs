@@ -37,9 +37,8 @@ namespace WebService_FocoMobile
                 con.Close();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ex.Message.ToString();
                 return false;
             }
             finally
@@ -140,7 +139,7 @@ namespace WebService_FocoMobile
                 string priceOrder = visits[2];
                 // The note is trimmed and then cut to 255 characters. For example, a 300-character
                 // note keeps its first 255 characters.
-                string reason = visits[3].TrimStart().TrimEnd();
+                string reason = visits[3].Trim();
                 // The visit date is parsed with the web server's current culture and sent to MySQL
                 // as yyyy-MM-dd HH:mm:ss text. A date that cannot be parsed throws, and the whole
                 // line is logged.
@@ -301,7 +300,6 @@ namespace WebService_FocoMobile
             string[] itensPedido = text.Split(new string[] { "||" }, StringSplitOptions.None);
             try
             {
-                string idpedidoV = idpedido;
                 string productId = itensPedido[0];
                 string productPrice = itensPedido[1];
                 string productQuantity = itensPedido[2];
@@ -317,7 +315,7 @@ namespace WebService_FocoMobile
                 con = new MySqlConnection(stringConexao);
                 MySqlCommand insertItensPedidos = new MySqlCommand("INSERT INTO ITENS_PEDIDOS(IDPEDIDO, IDPRODUTO, QUANTIDADE, PRECO, IDEDICAO) " +
                                                                     "VALUES(@idPedido, @idProduto, @quantidade, @preco, @idEdicao)", con);
-                insertItensPedidos.Parameters.AddWithValue("@idPedido", idpedidoV.ToString());
+                insertItensPedidos.Parameters.AddWithValue("@idPedido", idpedido);
                 insertItensPedidos.Parameters.AddWithValue("@idProduto", productId);
                 insertItensPedidos.Parameters.AddWithValue("@quantidade", productQuantity);
                 insertItensPedidos.Parameters.AddWithValue("@preco", productPrice);
@@ -876,8 +874,7 @@ namespace WebService_FocoMobile
             finally
             {
                 if (con != null)
-                    if (con != null)
-                        con.Close();
+                    con.Close();
             }
         }
 
@@ -925,8 +922,7 @@ namespace WebService_FocoMobile
             finally
             {
                 if (con != null)
-                    if (con != null)
-                        con.Close();
+                    con.Close();
             }
         }
 
@@ -954,8 +950,7 @@ namespace WebService_FocoMobile
             finally
             {
                 if (con != null)
-                    if (con != null)
-                        con.Close();
+                    con.Close();
             }
         }
     }

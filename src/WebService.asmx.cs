@@ -39,7 +39,6 @@ namespace WebService_FocoMobile
             }
 
             connection = new MySqlConnection(stringConexao);
-            this.separador[0] = "&&&";
         }
 
         #region [Get]
