@@ -136,7 +136,7 @@ namespace WebService_FocoMobile
                 string[] visits = text.Split('\t');
                 string clientId = visits[0];
                 string salesmanId = visits[1];
-                string priceOrder = visits[2];
+                string saleValue = visits[2];
                 // The note is trimmed and then cut to 255 characters. For example, a 300-character
                 // note keeps its first 255 characters.
                 string reason = visits[3].Trim();
@@ -154,7 +154,7 @@ namespace WebService_FocoMobile
                 insertVisits.Parameters.AddWithValue("@idVendedor", salesmanId);
                 insertVisits.Parameters.AddWithValue("@idCliente", clientId);
                 insertVisits.Parameters.AddWithValue("@observacao", reason);
-                insertVisits.Parameters.AddWithValue("@valorVenda", priceOrder);
+                insertVisits.Parameters.AddWithValue("@valorVenda", saleValue);
                 con.Open();
                 insertVisits.ExecuteNonQuery();
                 con.Close();
